@@ -1,4 +1,5 @@
 using DravaRa.Launcher.Config;
+using DravaRa.Launcher.Install;
 using DravaRa.Launcher.Launch;
 using DravaRa.Launcher.Platform;
 using DravaRa.Launcher.Patching;

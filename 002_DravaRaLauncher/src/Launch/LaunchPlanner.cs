@@ -124,7 +124,7 @@ public sealed class LaunchPlanner
     /// Load the chain <c>selected → … → vanilla</c> by following each profile's
     /// <c>inheritsFrom</c>.
     /// </summary>
-    private List<VersionManifest> LoadProfileChain(string versionId)
+    internal List<VersionManifest> LoadProfileChain(string versionId)
     {
         var chain = new List<VersionManifest>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -10,7 +10,7 @@ public interface ISecretProtector
     /// <summary>
     /// Unprotect accepts the bytes from Protect, and the round trip returns the original plaintext.
     /// </summary>
-    byte[] Unprotect(byte[] protectedBytes);
+    byte[]? Unprotect(byte[] protectedBytes);
 
     byte[] Protect(byte[] plaintext);
 }

@@ -4,16 +4,6 @@ using System.Security.Cryptography;
 
 namespace DravaRa.Launcher.Services;
 
-/// <summary>Hash algorithm of an expected file hash.</summary>
-public enum HashKind
-{
-    /// <summary>
-    /// Sha256 is the default for DownloadAsync.
-    /// </summary>
-    Sha256,
-    Sha1
-}
-
 public sealed class DownloadService
 {
     private readonly FileVerificationService verification;
