@@ -19,6 +19,8 @@ public sealed class AuthTests
 
     public static async Task<string?> SignIn(Harness host, string password, bool remember = true, string name = "Steve")
     {
+        // The shell is what turns a sign-in into the hub.
+        host.Get<ShellViewModel>();
         var login = host.Get<LoginViewModel>();
         login.Username = name;
         login.RememberMe = remember;
