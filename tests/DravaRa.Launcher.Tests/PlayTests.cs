@@ -89,11 +89,12 @@ public sealed class PlayTests
     {
         using var host = new Harness();
         var handoff = new GameSessionHandoff("s", "secret-token", "Steve", "http://api.test/");
-        var channel = (UnixSocketGameTokenChannel)GameTokenChannel.Create(host.Get<LauncherLog>());
+        var channel = GameTokenChannel.Create(host.Get<LauncherLog>());
+        var socketPath = channel.JvmArgument.Split('=', 2)[1];
         var delivery = channel.StartAsync(handoff, TimeSpan.FromSeconds(20), CancellationToken.None);
-        Assert.Null(await Collect(channel.SocketPath, "HELLO?"));
+        Assert.Null(await Collect(socketPath, "HELLO?"));
         Assert.False(await delivery);
-        Assert.False(File.Exists(channel.SocketPath));
+        Assert.False(File.Exists(socketPath));
 
         using var idle = GameTokenChannel.Create(host.Get<LauncherLog>());
         Assert.False(await idle.StartAsync(handoff, TimeSpan.FromMilliseconds(100), CancellationToken.None));
