@@ -138,7 +138,7 @@ public sealed class RuntimeInstaller
         }
         catch (Exception ex) when (!ct.IsCancellationRequested
                                    && ex is HttpRequestException or TaskCanceledException or IOException or InvalidDataException
-                                       or UnauthorizedAccessException or JsonException)
+                                       or UnauthorizedAccessException or JsonException or NotSupportedException)
         {
             return "Installation failed: " + ex.Message;
         }

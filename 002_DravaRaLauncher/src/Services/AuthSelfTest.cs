@@ -7,7 +7,7 @@ using DravaRa.Launcher.Config;
 namespace DravaRa.Launcher.Services;
 
 /// <summary>
-/// A no-window login probe (<c>--auth-test</c>).
+/// A no-window login probe (<c>--auth-selftest</c>).
 ///
 /// This exercises the same <see cref="IAuthBackend"/> path the login screen
 /// uses, under the same DI container, but writes the outcome to a file
