@@ -56,6 +56,12 @@ public sealed class AuthTests
         host.Restart();
         Assert.IsType<HubViewModel>((await Start(host)).CurrentViewModel);
         Assert.Equal("Steve", host.Get<AuthenticationService>().Player?.DisplayName);
+
+        // A session the server no longer renews leaves the login page with the name filled in.
+        host.Server.Routes["/api/auth/refresh"] = _ => FakeServer.Json(new { code = "session_expired", message = "No." }, HttpStatusCode.Unauthorized);
+        host.Restart();
+        Assert.IsType<LoginViewModel>((await Start(host)).CurrentViewModel);
+        Assert.Equal(("Steve", true), (host.Get<LoginViewModel>().Username, host.Get<LoginViewModel>().RememberMe));
     }
 
     [Fact]

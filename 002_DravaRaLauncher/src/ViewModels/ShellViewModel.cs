@@ -37,7 +37,8 @@ public sealed partial class ShellViewModel : ObservableObject
         this.hub = hub;
 
         // Login is the starting page, so the window shows it while InitializeAsync is still
-        // checking for a saved session.
+        // checking for a saved session, with the remembered player name filled in.
+        login.Reset();
         currentViewModel = login;
 
         login.LoginSucceeded += (_, _) => ShowHub();
