@@ -111,7 +111,14 @@ public sealed class FakeShell : IAppShell
 {
     public int Shutdowns { get; private set; }
 
-    public void Shutdown() => Shutdowns++;
+    /// <summary>Runs as the launcher shuts down.</summary>
+    public Action? OnShutdown { get; set; }
+
+    public void Shutdown()
+    {
+        Shutdowns++;
+        OnShutdown?.Invoke();
+    }
 
     public void Minimize() { }
 

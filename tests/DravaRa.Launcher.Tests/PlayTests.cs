@@ -38,6 +38,8 @@ public sealed class PlayTests
         var mod = Path.Combine(host.Paths.ModsDirectory, "dravara-1.0.0.jar");
         File.WriteAllText(mod, "old");
 
+        // The launcher closes only once the game has its token: the channel closes with it.
+        host.Shell.OnShutdown = () => Assert.Contains("GameTokenHandedOff", host.Log($"launcher{DateTime.Now:yyyyMMdd}.log"));
         await game.PlayCommand.ExecuteAsync(null);
         Assert.Null(game.ErrorMessage);
         Assert.Equal("mod", File.ReadAllText(mod));

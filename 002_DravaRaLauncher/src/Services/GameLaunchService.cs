@@ -16,6 +16,9 @@ public sealed record LaunchOutcome(bool Started, string? FailureMessage)
     public static readonly LaunchOutcome Success = new(true, null);
 
     public static LaunchOutcome Fail(string message) => new(false, message);
+
+    /// <summary>The game token's handoff to the mod, when the launch has one; true once delivered.</summary>
+    public Task<bool>? TokenDelivery { get; init; }
 }
 
 /// <summary>
@@ -177,7 +180,7 @@ public sealed class GameLaunchService
             // Fire-and-forget: LaunchAsync returns as soon as the process has started, and
             // GameExited reports the end of the game later.
             _ = MonitorAsync(process, delivery);
-            return LaunchOutcome.Success;
+            return LaunchOutcome.Success with { TokenDelivery = delivery };
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or IOException)
         {

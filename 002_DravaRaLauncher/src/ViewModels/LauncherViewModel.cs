@@ -401,7 +401,12 @@ public sealed partial class LauncherViewModel : ObservableObject
             if (this.config.CloseLauncherOnLaunch)
             {
                 // Shuts the launcher down right after a successful start when the config asks for
-                // it.
+                // it, once the game token is handed over: the channel closes with the launcher.
+                if (outcome.TokenDelivery is not null)
+                {
+                    await outcome.TokenDelivery;
+                }
+
                 this.shell.Shutdown();
             }
         }
