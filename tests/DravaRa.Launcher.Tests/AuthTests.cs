@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using DravaRa.Launcher.Config;
+using DravaRa.Launcher.Launch;
 using DravaRa.Launcher.Services;
 using DravaRa.Launcher.Ui;
 using DravaRa.Launcher.ViewModels;
@@ -141,6 +142,10 @@ public sealed class AuthTests
 
         Assert.Null(await Create("Alex", Harness.Password, Harness.Password));
         Assert.IsType<LoginViewModel>(shell.CurrentViewModel);
+
+        // The name around its spaces is the one registered, with its own UUID.
+        var padded = await host.Get<AuthenticationService>().RegisterAsync(" Alex2 ", Harness.Password, Harness.Password, CancellationToken.None);
+        Assert.Equal(LaunchIdentity.OfflineUuidDashed("Alex2"), padded.Value!.Uuid);
 
         host.Get<LoginViewModel>().ShowRegisterCommand.Execute(null);
         register.BackCommand.Execute(null);

@@ -24,17 +24,19 @@ public sealed class Harness : IDisposable
 
     /// <summary>
     /// The stand-in for Java and the game: collects the handoff over the token socket, keeps it and
-    /// its arguments in handoff.txt in its working directory, and exits with code 3.
+    /// its arguments in handoff.txt in its working directory, runs while a file "hold" is there,
+    /// and exits with code 3.
     /// </summary>
     public const string Game = """
         #!/bin/sh
         exec python3 - "$@" <<'PY'
-        import socket, sys
+        import os, socket, sys, time
         path = [a for a in sys.argv[1:] if a.startswith("-Ddravara.session.socket=")][0].split("=", 1)[1]
         s = socket.socket(socket.AF_UNIX)
         s.connect(path)
         s.sendall(b"DRAVARA-HELLO\n")
         open("handoff.txt", "w").write(s.makefile().readline() + "\n".join(sys.argv[1:]))
+        while os.path.exists("hold"): time.sleep(0.05)
         sys.exit(3)
         PY
         """;

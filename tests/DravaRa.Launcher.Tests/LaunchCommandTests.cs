@@ -102,5 +102,9 @@ public sealed class LaunchCommandTests
         var plan = host.Get<LaunchPlanner>().Create("old", identity);
         Assert.Equal(["-cp", string.Empty, "Main", "--username", "Steve", "--uuid", identity.Uuid], plan.Arguments.SkipWhile(a => a != "-cp"));
         Assert.Equal(LaunchIdentity.OfflineUuidDashed("Steve").Replace("-", string.Empty), identity.Uuid);
+
+        // A loader's own string takes the place of its parent's.
+        Profile(host.Paths, "loader", new { id = "loader", inheritsFrom = "old", minecraftArguments = "--username ${auth_player_name} --tweakClass Loader" });
+        Assert.Equal(["Main", "--username", "Steve", "--tweakClass", "Loader"], host.Get<LaunchPlanner>().Create("loader", identity).Arguments.SkipWhile(a => a != "Main"));
     }
 }

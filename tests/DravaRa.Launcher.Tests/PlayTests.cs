@@ -40,11 +40,17 @@ public sealed class PlayTests
 
         // The launcher closes only once the game has its token: the channel closes with it.
         host.Shell.OnShutdown = () => Assert.Contains("GameTokenHandedOff", host.Log($"launcher{DateTime.Now:yyyyMMdd}.log"));
+        var hold = Path.Combine(host.Paths.GameDirectory, "hold");
+        File.WriteAllText(hold, string.Empty);
         await game.PlayCommand.ExecuteAsync(null);
         Assert.Null(game.ErrorMessage);
         Assert.Equal("mod", File.ReadAllText(mod));
         Assert.Equal(1, host.Shell.Shutdowns);
+        // Play stays off while the game runs, and comes back when it ends.
+        Assert.False(game.PlayCommand.CanExecute(null));
+        File.Delete(hold);
         await Harness.Until(() => game.StatusText == "Minecraft exited with code 3.");
+        Assert.True(game.PlayCommand.CanExecute(null));
 
         var handoff = File.ReadAllLines(Path.Combine(host.Paths.GameDirectory, "handoff.txt"));
         Assert.Equal("{\"SessionId\":\"session-1\",\"GameToken\":\"game-token-1\",\"PlayerName\":\"Steve\",\"ApiBaseUrl\":\"http://api.test/\"}", handoff[0]);

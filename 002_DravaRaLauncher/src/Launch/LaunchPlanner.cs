@@ -105,13 +105,14 @@ public sealed class LaunchPlanner
         arguments.Add(mainClass);
 
         // Modern game arguments take priority; the legacy space-separated minecraftArguments
-        // string from the root profile is used only when no profile yields any.
+        // string, the first non-empty one so a child's overrides its parent's, is used only when
+        // no profile yields any.
         var game = chain.Where(p => p.Arguments is not null)
                         .SelectMany(p => Expand(p.Arguments!.Game, tokens))
                         .ToList();
         if (game.Count == 0)
         {
-            game.AddRange((resolved.MinecraftArguments ?? string.Empty)
+            game.AddRange((chain.Select(p => p.MinecraftArguments).FirstOrDefault(a => !string.IsNullOrEmpty(a)) ?? string.Empty)
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Select(a => Substitute(a, tokens)));
         }

@@ -70,8 +70,9 @@ public sealed class DrataZaAuthClient : IAuthBackend
             return ApiResult<AuthResponse>.Fail("password_mismatch", "Passwords do not match.");
         }
 
-        // The UUID depends only on the username, so the same name always registers with the same
-        // UUID.
+        // The UUID depends only on the trimmed username, so the same name always registers with the
+        // same UUID.
+        username = username.Trim();
         var uuid = LaunchIdentity.OfflineUuidDashed(username);
         var (status, body) = await SendAsync("auth/register", new { uuid, name = username, password }, ct);
 
@@ -269,7 +270,7 @@ public sealed class DrataZaAuthClient : IAuthBackend
 
     private static AuthResponse BuildSession(string username, string uuid)
     {
-        // The username is trimmed here, while the UUID comes from the untrimmed name passed in.
+        // The username is trimmed here; the UUID comes from the name as passed in.
         var player = new PlayerInfo(Uuid: uuid, Username: username.Trim(), DisplayName: username.Trim());
         return new AuthResponse(AccessToken: string.Empty, RefreshToken: string.Empty, ExpiresIn: 0, Player: player);
     }
@@ -288,7 +289,7 @@ public sealed class DrataZaAuthClient : IAuthBackend
             var content = await response.Content.ReadAsStringAsync(ct);
             return (response.StatusCode, content);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
         {
             // Status 0 is never a real HTTP status, so it can mark an offline result.
             return ((HttpStatusCode)0, null);

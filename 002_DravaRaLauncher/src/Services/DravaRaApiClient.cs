@@ -109,7 +109,7 @@ public sealed class DravaRaApiClient : IAuthBackend
             var error = await ReadErrorAsync(response, ct);
             return new ApiResult<T>(default, error);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
         {
             return ApiResult<T>.Offline();
         }

@@ -296,6 +296,11 @@ public sealed partial class LauncherViewModel : ObservableObject
             var failure = await this.runtimeInstaller.EnsureInstalledAsync(
                 progress, CancellationToken.None);
 
+            // Validation is run again even after a reported success, so Play is only enabled by
+            // the validator, not by the installer's own result. It runs first, so an installer
+            // failure below keeps its own message.
+            this.RefreshInstallation();
+
             if (failure is not null)
             {
                 this.ErrorMessage = failure;
@@ -308,10 +313,6 @@ public sealed partial class LauncherViewModel : ObservableObject
                 this.InstallPercent = 100;
                 this.log.Event("RuntimeInstallCompleted");
             }
-
-            // Validation is run again even after a reported success, so Play is only enabled by
-            // the validator, not by the installer's own result.
-            this.RefreshInstallation();
 
             if (this.IsInstallationValid)
             {
@@ -363,6 +364,7 @@ public sealed partial class LauncherViewModel : ObservableObject
     {
         this.IsLaunching = true;
         this.ErrorMessage = null;
+        var started = false;
 
         try
         {
@@ -395,6 +397,7 @@ public sealed partial class LauncherViewModel : ObservableObject
                 return;
             }
 
+            started = true;
             this.StatusText = "Minecraft is running.";
             this.PatchPercent = 100;
 
@@ -412,9 +415,13 @@ public sealed partial class LauncherViewModel : ObservableObject
         }
         finally
         {
-            // Play is enabled again as soon as LaunchAsync returns, whether or not the game is
-            // still running; OnGameExited later clears the flag once more.
-            this.IsLaunching = false;
+            // Play is enabled again here only when the game did not start; a running game keeps
+            // it off until OnGameExited clears the flag.
+            if (!started)
+            {
+                this.IsLaunching = false;
+            }
+
             this.IsPatching = false;
         }
     }

@@ -44,13 +44,10 @@ public sealed partial class LoginViewModel : ObservableObject
         ErrorMessage = null;
         IsBusy = false;
 
-        // An empty remembered name leaves the current username and RememberMe untouched, so only a
-        // stored name pre-fills the form.
-        if (_config.RememberedUsername.Length > 0)
-        {
-            Username = _config.RememberedUsername;
-            RememberMe = true;
-        }
+        // Only a stored name pre-fills the form; without one the previous name and RememberMe are
+        // cleared.
+        Username = _config.RememberedUsername;
+        RememberMe = _config.RememberedUsername.Length > 0;
     }
 
     [RelayCommand(CanExecute = nameof(CanLogin))]
