@@ -143,7 +143,7 @@ public sealed class AuthTests
         Assert.Null(await Create("Alex", Harness.Password, Harness.Password));
         Assert.IsType<LoginViewModel>(shell.CurrentViewModel);
 
-        // The name around its spaces is the one registered, with its own UUID.
+        // A name with spaces around it is registered trimmed, with the trimmed name's UUID.
         var padded = await host.Get<AuthenticationService>().RegisterAsync(" Alex2 ", Harness.Password, Harness.Password, CancellationToken.None);
         Assert.Equal(LaunchIdentity.OfflineUuidDashed("Alex2"), padded.Value!.Uuid);
 
